@@ -69,6 +69,15 @@ namespace FnTransfer
         #region Public members
 
         /// <summary>
+        /// Записывает сообщение уровня 1 в журнал.
+        /// </summary>
+        /// <param name="message">Сообщение записываемое в журнал</param>
+        public void Write(string message)
+        {
+            this.Write(message, 1);
+        }
+
+        /// <summary>
         /// Записывает сообщение уровня 3 в журнал
         /// вместе с ассоциированным объектом исключения.
         /// </summary>
