@@ -55,7 +55,7 @@ namespace FnTransfer
             return new FnState
             {
                 State = fns.fnState,
-                StateString = DecodeStateCode((byte)fns.fnState),
+                StateString = DecodeStateCode(fns.fnState),
                 FnNum = new string(fns.szFNNum).TrimEnd('\0', ' '),
                 RegNumKkt = new string(fns.szRegNumKKT).TrimEnd('\0', ' '),
                 Inn = new string(fns.szINN).TrimEnd('\0', ' '),

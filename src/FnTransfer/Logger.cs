@@ -130,7 +130,7 @@ namespace FnTransfer
                             hashToExceptionIndex[hash] = exceptionIndex;
 
                             writer.WriteLine(string.Format("#{0}#", exceptionIndex));
-                            writer.WriteLine(string.Format("{0}", exceptionText));
+                            writer.WriteLine(exceptionText);
                         }
 
                         writer.WriteLine();

@@ -66,9 +66,8 @@ namespace FnTransfer
                 var wmiSearcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity");
                 foreach (var m in wmiSearcher.Get())
                 {
-                    var sCaption = m["Caption"] as string;
-                    var caption = sCaption;
-                    if (sCaption == null || !caption.Contains("(COM"))
+                    var caption = m["Caption"] as string;
+                    if (caption == null || !caption.Contains("(COM"))
                         continue;
                     var dev = new ComDeviceInfo
                     {
@@ -124,8 +123,7 @@ namespace FnTransfer
                 int comNumber;
                 int.TryParse(new string(comPort.SkipWhile(ch => !char.IsDigit(ch)).TakeWhile(char.IsDigit).ToArray()),
                              out comNumber);
-                var deviceid = c.DeviceId;
-                ret.Add(new DeviceInfo {Caption = c.Caption, ComName = comPort, ComNumber = comNumber, DeviceId = deviceid});
+                ret.Add(new DeviceInfo {Caption = c.Caption, ComName = comPort, ComNumber = comNumber, DeviceId = c.DeviceId});
             }
             return ret;
         }
